@@ -80,7 +80,7 @@ internal static class Erase
     }
 
     // Gibt alle Laufwerksbuchstaben eines physischen Datenträgers zurück
-    private static List<string> LaufwerkeErmitteln(string device)
+    internal static List<string> LaufwerkeErmitteln(string device)
     {
         List<string> laufwerke = new List<string>();
 
