@@ -2,7 +2,6 @@
 // Win32_DiskDrive: each PHYSICALDRIVE* file in $DISKS; a volume file such as E: holds the
 // name of its disk and stands for its partition and its logical disk.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
