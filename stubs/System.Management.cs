@@ -1,6 +1,7 @@
 // Stand-in for WMI (System.Management) under Mono, with only the members QuadeTia calls.
 // Win32_DiskDrive: each PHYSICALDRIVE* file in $DISKS; a volume file such as E: holds the
-// name of its disk and stands for its partition and its logical disk.
+// name of its disk and stands for its partition and its logical disk. Size counts
+// whole cylinders (255 x 63 x 512 bytes), as WMI does.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -20,7 +21,7 @@ namespace System.Management
             get
             {
                 if (name == "Size")
-                    return (ulong)new FileInfo(pfad).Length;
+                    return (ulong)new FileInfo(pfad).Length / 8225280 * 8225280;
                 return (istDisk ? @"\\.\" : "") + Path.GetFileName(pfad);
             }
         }

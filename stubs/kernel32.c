@@ -59,6 +59,11 @@ int DeviceIoControl(intptr_t handle, uint32_t code, unsigned char *ein, uint32_t
     errno = EINVAL;
     if (code == 0x00090018 || code == 0x00090020) /* FSCTL_LOCK_VOLUME, FSCTL_DISMOUNT_VOLUME */
         return 1;
+    if (code == 0x0007405C) { /* IOCTL_DISK_GET_LENGTH_INFO */
+        struct stat st;
+        *zurueck = 8;
+        return fstat(handle, &st) == 0 && (*(int64_t *)aus = st.st_size) >= 0;
+    }
     if (code == 0x002D9640) /* IOCTL_STORAGE_REINITIALIZE_MEDIA */
         return nullen(handle);
     if (code == 0x0004D02C) { /* IOCTL_ATA_PASS_THROUGH: Befehl im CurrentTaskFile, Daten ab DataBufferOffset */
