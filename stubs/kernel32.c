@@ -61,8 +61,10 @@ int DeviceIoControl(intptr_t handle, uint32_t code, unsigned char *ein, uint32_t
         return 1;
     if (code == 0x0007405C) { /* IOCTL_DISK_GET_LENGTH_INFO */
         struct stat st;
-        *zurueck = 8;
-        return fstat(handle, &st) == 0 && (*(int64_t *)aus = st.st_size) >= 0;
+        if (fstat(handle, &st) != 0)
+            return 0;
+        *(int64_t *)aus = st.st_size;
+        return 1;
     }
     if (code == 0x002D9640) /* IOCTL_STORAGE_REINITIALIZE_MEDIA */
         return nullen(handle);
